@@ -1,5 +1,5 @@
 using CommandLine;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -88,6 +88,15 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         // LeftClickCommand. Reversing the two would leave a left-click on the tray icon doing
         // nothing.
         TBInit();
+
+        Parser.Default.ParseArguments<Options>(((App)Application.Current).Parameters)
+            .WithParsed(options =>
+            {
+                if (options.CSEnable && _processCS == null)
+                {
+                    OnOffCS_MouseLeftButtonDown(this, null);
+                }
+            });
     }
 
     /// <summary>
@@ -242,6 +251,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         tbi.TrayToolTip = bx;
         tbi.ContextMenu = cm;
         tbi.LeftClickCommand = this._showMain;
+        tbi.ForceCreate(false);
     }
 
     private void Border_Loaded(object sender, RoutedEventArgs e)
@@ -320,7 +330,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             else
             {
                 // When several processes share the name, only the first one returned is tracked.
-                _processAG = Process.GetProcessesByName(_agentProcName).FirstOrDefault();
+                // A tracked instance is kept while it runs, as LaunchModule reads its StartInfo.
+                if (_processAG == null || _processAG.HasExited)
+                    _processAG = Process.GetProcessesByName(_agentProcName).FirstOrDefault();
                 AGColor = Brushes.Green;
                 AGStatusText = "Enabled";
             }
@@ -333,7 +345,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             }
             else
             {
-                _processCS = Process.GetProcessesByName(_controlServiceProcName).FirstOrDefault();
+                if (_processCS == null || _processCS.HasExited)
+                    _processCS = Process.GetProcessesByName(_controlServiceProcName).FirstOrDefault();
                 CSColor = Brushes.Green;
                 CSStatusText = "Enabled";
             }
