@@ -57,6 +57,7 @@ namespace Tests
 
                 Assert.Null(LaunchModule.StartStop(process, ControlService, false));
                 Assert.True(process.HasExited);
+                Assert.Null(LaunchModule.StartStop(null, "Missing", false));
             }
             finally
             {

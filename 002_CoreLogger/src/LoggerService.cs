@@ -52,7 +52,8 @@ namespace Core.Logger
                 }
 
                 // Matches by "as T", so a provider whose type derives from T is removed too, and
-                // each matching instance goes.
+                // each matching instance is disposed and goes.
+                Providers.FindAll(r => r as T != null).ForEach(r => r.Dispose());
                 Providers.RemoveAll(r => r as T != null);
             }
         }

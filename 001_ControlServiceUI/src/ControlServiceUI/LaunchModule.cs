@@ -13,6 +13,8 @@ namespace ControlServiceUI
         public static Process StartProcess(string processName, SoftwareInfo info)
         {
             // Runs without a window, from the executable's own folder, with the -startup argument.
+            // Returns null and starts nothing when no installed build was found.
+            if (info == null) return null;
             Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo
@@ -85,7 +87,7 @@ namespace ControlServiceUI
         /// <summary>
         /// With a process and no error, stops it and returns null. With error set, starts the
         /// version just below the one the given process was started from. Otherwise it starts the
-        /// newest installed version.
+        /// newest installed version. Returns null when no build is installed.
         /// </summary>
         public static Process StartStop(Process process, string processName, bool error)
         {

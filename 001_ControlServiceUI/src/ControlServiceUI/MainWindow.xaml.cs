@@ -291,10 +291,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         if (_processCS != null)
         {
-            // StartTime is local time, so subtracting it from DateTime.Now gives uptime. The hh
-            // format drops whole days: 1 day 2 h 5 min shows as 02:05:00.
+            // StartTime is local time, so subtracting it from DateTime.Now gives uptime. Whole days
+            // count as hours: 1 day 2 h 5 min shows as 26:05:00.
             var timeSpan = DateTime.Now - _processCS.StartTime;
-            CsTimeTrack = "Uptime: " + timeSpan.ToString(@"hh\:mm\:ss");
+            CsTimeTrack = "Uptime: " + ((int)timeSpan.TotalHours).ToString("00") + timeSpan.ToString(@"\:mm\:ss");
         }
         else
         {
@@ -304,7 +304,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         if (_processAG != null)
         {
             var timeSpan = DateTime.Now - _processAG.StartTime;
-            AgTimeTrack = "Uptime: " + timeSpan.ToString(@"hh\:mm\:ss");
+            AgTimeTrack = "Uptime: " + ((int)timeSpan.TotalHours).ToString("00") + timeSpan.ToString(@"\:mm\:ss");
         }
         else
         {
@@ -357,8 +357,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Returns 0.0 when there is no process. For processes found by name rather than started here,
-    /// StartInfo holds no file name, so the catch reads the version from the main module instead.
+    /// Returns 0.0 when there is no process or its version cannot be read. For processes found by
+    /// name rather than started here, StartInfo holds no file name, so the catch reads the version
+    /// from the main module instead.
     /// </summary>
     private Version GetProcessVersion(Process process)
     {
@@ -371,9 +372,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
         catch
         {
-            var version = FileVersionInfo.GetVersionInfo(process.MainModule.FileName);
-            var processVersion = new Version(version.FileVersion);
-            return processVersion;
+            try
+            {
+                var version = FileVersionInfo.GetVersionInfo(process.MainModule.FileName);
+                var processVersion = new Version(version.FileVersion);
+                return processVersion;
+            }
+            catch
+            {
+                return new Version();
+            }
         }
     }
 
@@ -394,28 +402,31 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         }
 
         (AGColor, AGStatusText) = ChangeVisualState(_processAG);
+        // proc keeps the started instance, as the poll may replace or clear the field.
+        var proc = _processAG;
 
         checkIsLaunched_Tick(this, null);
 
-        if (_processAG == null) return;
+        if (proc == null) return;
 
         // Execution resumes here only when the process exits, which may be long after the click.
-        await _processAG?.WaitForExitAsync();
+        await proc.WaitForExitAsync();
 
-        if (_processAG == null) return;
+        if (proc == null) return;
 
         try
         {
-            if (_processAG.ExitCode == _sqlCodeError)
+            if (proc.ExitCode == _sqlCodeError)
             {
                 MessageBox.Show(
                     "SQL database validation failed. Contact technical support.\r\n\r\nThe previous version of Agent will run",
                     "SQL error", MessageBoxButton.OK, MessageBoxImage.Warning);
-                _processAG = LaunchModule.StartStop(_processCS, _agentProcName, true);
+                _processAG = LaunchModule.StartStop(proc, _agentProcName, true);
             }
         }
-        catch
+        catch (Exception exception)
         {
+            MessageBox.Show(exception.Message, "Agent error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         checkIsLaunched_Tick(this, null);
@@ -425,20 +436,20 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         _processCS = LaunchModule.StartStop(_processCS, _controlServiceProcName, false);
         (CSColor, CSStatusText) = ChangeVisualState(_processCS);
-        checkIsLaunched_Tick(this, null);
-        // proc keeps the instance this tool started, because StartStop with error reads its
-        // StartInfo to find the version to fall below.
+        // proc keeps the instance this tool started, taken before the poll may replace or clear the
+        // field, because StartStop with error reads its StartInfo to find the version to fall below.
         var proc = _processCS;
+        checkIsLaunched_Tick(this, null);
 
-        if (_processCS == null) return;
+        if (proc == null) return;
 
-        await _processCS?.WaitForExitAsync();
+        await proc.WaitForExitAsync();
         
         if (proc == null) return;
 
         try
         {
-            if (_processCS.ExitCode == _sqlCodeError)
+            if (proc.ExitCode == _sqlCodeError)
             {
                 MessageBox.Show(
                     "SQL database validation failed. Contact technical support.\r\n\r\nThe previous version of Control Service will run",
@@ -456,8 +467,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 checkIsLaunched_Tick(this, null);
             }
         }
-        catch
+        catch (Exception exception)
         {
+            MessageBox.Show(exception.Message, "Control Service error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
