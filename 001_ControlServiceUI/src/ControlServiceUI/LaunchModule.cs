@@ -48,15 +48,15 @@ namespace ControlServiceUI
         }
 
         /// <summary>
-        /// Returns the newest version strictly lower than latestLaucnhed. If none is lower, it
+        /// Returns the newest version strictly lower than latestLaunched. If none is lower, it
         /// falls back to the last entry in the list's own order. Example: with 1.2, 1.3 and 1.4
         /// installed and 1.4 launched, it returns 1.3.
         /// </summary>
-        private static SoftwareInfo GetPreviousVersion(List<SoftwareInfo> list, Version latestLaucnhed)
+        private static SoftwareInfo GetPreviousVersion(List<SoftwareInfo> list, Version latestLaunched)
         {
             foreach (var item in list.OrderByDescending(i => i.Version))
             {
-                if (item.Version < latestLaucnhed)
+                if (item.Version < latestLaunched)
                 {
                     return item;
                 }
@@ -99,8 +99,8 @@ namespace ControlServiceUI
             if(error)
             {
                 FileVersionInfo currentVersionInfo = FileVersionInfo.GetVersionInfo(process.StartInfo.FileName);
-                Version latestLaucnhed = new Version(currentVersionInfo.FileVersion);
-                return StartProcess(processName, GetPreviousVersion(GetInstalledVersions(processName), latestLaucnhed));
+                Version latestLaunched = new Version(currentVersionInfo.FileVersion);
+                return StartProcess(processName, GetPreviousVersion(GetInstalledVersions(processName), latestLaunched));
             }
             
             return StartProcess(processName, GetLatestVersion(processName));            
