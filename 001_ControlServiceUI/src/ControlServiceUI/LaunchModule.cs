@@ -41,10 +41,9 @@ namespace ControlServiceUI
         {
             FileVersionInfo currentVersionInfo = FileVersionInfo.GetVersionInfo(process.StartInfo.FileName);
             Version currentProcessVersion = new Version(currentVersionInfo.FileVersion);
-            var softwareInfo = GetInstalledVersions(processName)
+            return GetInstalledVersions(processName)
                 .Where(i => i.Version == currentProcessVersion)
                 .FirstOrDefault();
-            return softwareInfo;
         }
 
         /// <summary>
@@ -80,8 +79,7 @@ namespace ControlServiceUI
         {
             process.Kill();
             process.WaitForExit();
-            process = null;
-            return process;
+            return null;
         }
 
         /// <summary>

@@ -106,8 +106,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     private void CheckAnotherInstances()
     {
         var currentFileName = Process.GetCurrentProcess().MainModule.FileName;
-        var array = Process.GetProcesses();
-        foreach (var process in array)
+        foreach (var process in Process.GetProcesses())
         {
             
             if (process.Id != Process.GetCurrentProcess().Id &&
@@ -367,16 +366,14 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         try
         {
             var version = FileVersionInfo.GetVersionInfo(process.StartInfo.FileName);
-            var processVersion = new Version(version.FileVersion);
-            return processVersion;
+            return new Version(version.FileVersion);
         }
         catch
         {
             try
             {
                 var version = FileVersionInfo.GetVersionInfo(process.MainModule.FileName);
-                var processVersion = new Version(version.FileVersion);
-                return processVersion;
+                return new Version(version.FileVersion);
             }
             catch
             {

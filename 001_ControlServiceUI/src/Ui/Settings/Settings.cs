@@ -47,7 +47,7 @@ namespace Ui.Settings;
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_fileName));
                 var defaultJson = JsonConvert.SerializeObject(settings, Formatting.Indented);
-                using (StreamWriter outputFile = new StreamWriter(Path.Combine(_fileName)))
+                using (StreamWriter outputFile = new StreamWriter(_fileName))
                 {
                     outputFile.WriteLine(defaultJson);
                 }
