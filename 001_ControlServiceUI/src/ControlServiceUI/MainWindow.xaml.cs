@@ -17,13 +17,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     /// <summary>
     /// Dependency properties
     /// </summary>
-    public static DependencyProperty CSProperty = DependencyProperty.Register(
+    public static DependencyProperty CSColorProperty = DependencyProperty.Register(
         nameof(CSColor), typeof(Brush), typeof(MainWindow), new PropertyMetadata(Brushes.Red));
 
     /// <summary>
-    /// Like CSProperty, defaults to red so a service that has not been polled yet shows as stopped.
+    /// Like CSColorProperty, defaults to red so a service that has not been polled yet shows as stopped.
     /// </summary>
-    public static DependencyProperty AGProperty = DependencyProperty.Register(
+    public static DependencyProperty AGColorProperty = DependencyProperty.Register(
         nameof(AGColor), typeof(Brush), typeof(MainWindow), new PropertyMetadata(Brushes.Red));
 
     public static DependencyProperty OnOffCSProperty = DependencyProperty.Register(
@@ -148,8 +148,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     public Brush CSColor
     {
-        get { return (Brush)GetValue(CSProperty); }
-        set { SetValue(CSProperty, value); }
+        get { return (Brush)GetValue(CSColorProperty); }
+        set { SetValue(CSColorProperty, value); }
     }
 
     public Visibility IsServer
@@ -160,8 +160,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     public Brush AGColor
     {
-        get { return (Brush)GetValue(AGProperty); }
-        set { SetValue(AGProperty, value); }
+        get { return (Brush)GetValue(AGColorProperty); }
+        set { SetValue(AGColorProperty, value); }
     }
 
     public class Options

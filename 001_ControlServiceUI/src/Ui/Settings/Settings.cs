@@ -54,9 +54,9 @@ namespace Ui.Settings;
             }
             else
             {
-                using (StreamReader outputFile = new StreamReader(_fileName))
+                using (StreamReader inputFile = new StreamReader(_fileName))
                 {
-                    var jsonText = outputFile.ReadToEnd();
+                    var jsonText = inputFile.ReadToEnd();
                     settings = JsonConvert.DeserializeObject<Settings>(jsonText);
                 }
             }
